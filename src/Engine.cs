@@ -51,10 +51,11 @@ namespace Utilities
                 }
             });
 
-            // Apartment state can only be set before the thread starts.
+            // Apartment state can only be set before the thread starts. Where there are no COM
+            // apartments (Linux) the Try call does nothing instead of throwing.
             if (option.IsRunInSTAThread)
             {
-                _RunThread.SetApartmentState(ApartmentState.STA);
+                _RunThread.TrySetApartmentState(ApartmentState.STA);
             }
 
             _RunThread.Start();
