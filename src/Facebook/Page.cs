@@ -61,12 +61,16 @@ namespace Utilities.Facebook
         }
         /// <summary>
         /// The first call finds the browser already on the URL from Load and does not reload. The
-        /// next-page link is captured before the posts on screen are returned.
+        /// next-page link is captured before the posts on screen are returned. Returns null once
+        /// no next-page link was found, like Post.LoadComments.
         /// </summary>
         public Post[] LoadPosts(Browser.Browser browser)
         {
+            if (string.IsNullOrEmpty(_NextPageUrl))
+                return null;
+
             //goto next post page
-            if (!string.IsNullOrEmpty(_NextPageUrl) && browser.Url != _NextPageUrl)
+            if (browser.Url != _NextPageUrl)
                 browser.GoTo(_NextPageUrl);
                         
             //next url of post in the page
