@@ -61,16 +61,12 @@ namespace Utilities.Facebook
         }
         /// <summary>
         /// The first call finds the browser already on the URL from Load and does not reload. The
-        /// next-page link is captured before the posts on screen are returned. Returns null once
-        /// no next-page link was found, like Post.LoadComments.
+        /// next-page link is captured before the posts on screen are returned.
         /// </summary>
         public Post[] LoadPosts(Browser.Browser browser)
         {
-            if (string.IsNullOrEmpty(_NextPageUrl))
-                return null;
-
             //goto next post page
-            if (browser.Url != _NextPageUrl)
+            if (!string.IsNullOrEmpty(_NextPageUrl) && browser.Url != _NextPageUrl)
                 browser.GoTo(_NextPageUrl);
                         
             //next url of post in the page

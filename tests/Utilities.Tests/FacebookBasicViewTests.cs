@@ -46,7 +46,6 @@ namespace Utilities.Tests
                     Assert.Equal(Basic + "testpage/posts/" + p.Id, p.Url);
                     return p.Id;
                 }));
-            Assert.Null(page.LoadPosts(_Browser));
         }
 
         [Fact]
