@@ -260,14 +260,14 @@ namespace Utilities.FacebookWebPage
 			{
 				return new Reply[0];
 			}
-			// Walks up from the reply container to the nearest li. A null parent ends the walk,
-			// and then the older reply selector is used.
+			// Walks up from the reply container to the nearest li. Reaching html (or a null
+			// parent) ends the walk with null, and then the older reply selector is used.
 			BrowserElement li = _ReplyContainerDiv;
 			while(true)
 			{
 				if (li == null) break;
 				if (li.TagName == "li") break;
-				li = li.FindElement("..");
+				li = li.TagName == "html" ? null : li.FindElement("..");
 			}
 			BrowserElement[] repDivs;
 			if (li == null)
